@@ -513,11 +513,12 @@ public partial class App : Application
                 gDoc.Save(geomSrc);
             }
 
-            bates.StampDocument(geomSrc, geomBatesOut, new BatesSettings
+            var geomBates = new BatesSettings
             {
                 Prefix = "ROT-", StartNumber = 1, ZeroPadDigits = 6,
                 Position = StampPosition.BottomRight, FontSize = 12
-            });
+            };
+            bates.StampDocument(geomSrc, geomBatesOut, geomBates, geomBates.StartNumber);
             watermarker.ApplyStamps(geomBatesOut, geomFinal, new WatermarkStampSettings
             {
                 EnableWatermark = true, WatermarkText = "DRAFT", EnableExhibitSticker = true,

@@ -31,6 +31,48 @@ public partial class MainWindow
 
     #endregion
 
+    #region Presets
+
+    private void PresetCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (_suppressPresetEvents || PresetCombo.SelectedItem is not FirmPreset preset) return;
+        _activePreset = preset;
+
+        ChkSsn.IsChecked = preset.DetectSsn;
+        ChkEin.IsChecked = preset.DetectEin;
+        ChkBankAccount.IsChecked = preset.DetectBankAccount;
+        ChkRouting.IsChecked = preset.DetectRoutingNumber;
+        ChkCreditCard.IsChecked = preset.DetectCreditCard;
+        ChkDob.IsChecked = preset.DetectDob;
+        ChkPhone.IsChecked = preset.DetectPhone;
+        ChkEmail.IsChecked = preset.DetectEmail;
+        ChkKeepLast4.IsChecked = preset.KeepLast4Digits;
+        DefaultReasonCodeCombo.SelectedItem = preset.DefaultReasonCode;
+        ChkStampReasonOnBar.IsChecked = preset.StampReasonCodeOnBar;
+
+        BatesPrefixBox.Text = preset.BatesPrefix;
+        BatesStartBox.Text = preset.NextBatesNumber.ToString();
+        BatesDigitsBox.Text = preset.BatesZeroPadDigits.ToString();
+        BatesPositionCombo.SelectedItem = BatesPositionCombo.Items.OfType<System.Windows.Controls.ComboBoxItem>()
+            .FirstOrDefault(i => i.Tag?.ToString() == preset.BatesPosition.ToString());
+        ChkConfLabel.IsChecked = preset.IncludeConfidentialityLabel;
+        ConfLabelBox.Text = preset.ConfidentialityLabel;
+
+        SetStatus($"Preset '{preset.Name}' applied — next Bates number {preset.NextBatesNumber}.");
+    }
+
+    /// <summary>Shows the next Bates number and, with a preset active, saves it so numbering carries on across runs.</summary>
+    private void PersistNextBatesNumber(int nextNumber)
+    {
+        BatesStartBox.Text = nextNumber.ToString();
+        if (_activePreset is not null)
+        {
+            _presetStore.AdvanceBatesCounter(_presets, _activePreset.Id, nextNumber);
+        }
+    }
+
+    #endregion
+
     #region Busy / progress / status
 
     private void SetBusy(bool busy, string? message = null)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -48,6 +49,55 @@ namespace VaultPDF
             // pages".
             QueueSummaryText.Text = $"{_documents.Count} PDF{(_documents.Count == 1 ? "" : "s")} · {totalPages} page{(totalPages == 1 ? "" : "s")}";
             EmptyQueueHint.Visibility = _documents.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private async void AddPdfs_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Title = "Add PDFs to the Batch Queue", Filter = "PDF Documents (*.pdf)|*.pdf", Multiselect = true };
+            if (dialog.ShowDialog() == true)
+            {
+                await AddPdfFilesAsync(dialog.FileNames);
+            }
+        }
+
+        /// <summary>
+        /// Queues each PDF not queued yet. A file that cannot be opened (a password-protected one,
+        /// say) is still queued with 0 pages, so Unlock can take it.
+        /// </summary>
+        private async System.Threading.Tasks.Task AddPdfFilesAsync(IEnumerable<string> paths)
+        {
+            foreach (var path in paths)
+            {
+                var fullPath = Path.GetFullPath(path);
+                if (_documents.Any(d => string.Equals(d.FilePath, fullPath, StringComparison.OrdinalIgnoreCase)
+                                     || string.Equals(d.OriginalFilePath, fullPath, StringComparison.OrdinalIgnoreCase)))
+                {
+                    continue;
+                }
+
+                var doc = new BatchDocument { FilePath = fullPath };
+                try
+                {
+                    doc.PageCount = await System.Threading.Tasks.Task.Run(() =>
+                    {
+                        using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(fullPath, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                        return pdf.PageCount;
+                    });
+                }
+                catch (Exception ex)
+                {
+                    doc.Status = DocumentStatus.Error;
+                    doc.StatusMessage = "Cannot open (password-protected?) — use Unlock: " + ex.Message;
+                }
+                _documents.Add(doc);
+            }
+
+            if (DocumentListBox.SelectedItem == null && _documents.Count > 0)
+            {
+                DocumentListBox.SelectedIndex = 0;
+            }
+            UpdateQueueSummary();
+            UpdateBatesPreviewText();
         }
 
         private async void DocumentListBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

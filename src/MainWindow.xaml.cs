@@ -40,8 +40,77 @@ namespace VaultPDF
         private Rectangle _activeDrawRect;
         private string _outputFolder;
 
+        private readonly System.Collections.ObjectModel.ObservableCollection<BatchDocument> _documents = new();
+        private int _currentPage = 1;
+        private readonly Dictionary<string, Stack<List<RedactionSnapshot>>> _undoStacks = new();
+        private readonly Dictionary<string, Stack<List<RedactionSnapshot>>> _redoStacks = new();
+        private double _zoomScale = 1.0;
+        private double _renderedBaseWidth;
+        private double _renderedBaseHeight;
+        private readonly PdfRenderService _renderService = new();
+        private readonly OfflineOcrService _ocrService = new();
+        private readonly PageOrganizerService _organizerService = new();
+        private readonly BatesStampService _batesService = new();
+        private readonly PdfSplitMergeService _splitMergeService = new();
+        private readonly PdfSecurityService _securityService = new();
+        private readonly AuditReportService _auditService = new();
+        private readonly ForensicCertificateService _certificateService = new();
+        private readonly Services.ContextMenuService _contextMenuService = new();
+        private readonly OfflineLicenseService _licenseService = new();
+        private readonly PresetStoreService _presetStore = new();
+        private readonly WatermarkStampService _watermarkService = new();
+        private readonly ExhibitIndexService _exhibitService = new();
+        private List<FirmPreset> _presets;
+
         [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
         private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // One render and one OCR service are shared by every service that rasterizes pages.
+            _piiService = new PiiDetectionService(_renderService, _ocrService);
+            _redactionService = new PdfRedactionService(_renderService, _ocrService);
+            _ocrExportService = new PdfOcrExportService(_renderService, _ocrService);
+            _sanitizeService = new PdfSanitizeCompressService(_renderService, _ocrService);
+            _hotFolderService = new HotFolderWatcherService(_piiService, _redactionService, _batesService);
+            _visualDiffService = new PdfVisualDiffService(_renderService);
+            _sampleGenerator = new SampleDocumentGenerator(_renderService);
+
+            _outputFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "VaultPDF Output");
+            OutputFolderBox.Text = _outputFolder;
+            DocumentListBox.ItemsSource = _documents;
+
+            DefaultReasonCodeCombo.ItemsSource = StandardReasonCodes.All;
+            DefaultReasonCodeCombo.SelectedIndex = 0;
+            SelectedItemReasonCombo.ItemsSource = StandardReasonCodes.All;
+            SelectedItemReasonCombo.SelectedIndex = 0;
+
+            foreach (var (tag, display) in _ocrService.GetAvailableLanguages())
+            {
+                OcrLanguageCombo.Items.Add(new ComboBoxItem { Content = display, Tag = tag, IsSelected = tag == "en-US" });
+            }
+            if (OcrLanguageCombo.SelectedIndex < 0) OcrLanguageCombo.SelectedIndex = 0;
+
+            _presets = _presetStore.LoadPresets();
+            _suppressPresetEvents = true;
+            PresetCombo.ItemsSource = _presets;
+            _suppressPresetEvents = false;
+
+            InitializeProFeatures();
+            UpdateQueueSummary();
+            UpdateBatesPreviewText();
+            _isUiInitialized = true;
+        }
+
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            // Attribute 20 is the immersive dark mode flag, so the title bar matches the dark UI.
+            int darkMode = 1;
+            DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(this).Handle, 20, ref darkMode, sizeof(int));
+        }
 
         private void InitializeProFeatures()
         {

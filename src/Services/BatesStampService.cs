@@ -6,6 +6,8 @@ using VaultPDF.Models;
 
 namespace VaultPDF.Services;
 
+public sealed record BatesStampResult(string OutputPath, int PagesStamped, string FirstStamp, string LastStamp, int NextCounterNumber);
+
 /// <summary>
 /// Stamps a Bates number on each page (optionally skipping the first page), with an
 /// optional confidentiality label, and advances the running counter.
@@ -88,6 +90,22 @@ public sealed class BatesStampService
         double boxW = size.Width + padX * 2;
         double boxH = size.Height + padY * 2;
 
+        XPoint origin = GetBoxOrigin(pageW, pageH, boxW, boxH, position, margin);
+        var rect = new XRect(origin.X, origin.Y, boxW, boxH);
+
+        if (drawPill)
+            gfx.DrawRoundedRectangle(pillBorder, pillBrush, rect, new XSize(3, 3));
+
+        gfx.DrawString(text, font, textBrush, rect, XStringFormats.Center);
+    }
+
+    /// <summary>
+    /// Top-left corner for a box of the given size at a page corner or edge centre, inset by the
+    /// margin. Shared with <see cref="WatermarkStampService"/>.
+    /// </summary>
+    internal static XPoint GetBoxOrigin(double pageW, double pageH, double boxW, double boxH,
+        StampPosition position, double margin)
+    {
         double x, y;
         switch (position)
         {
@@ -108,11 +126,6 @@ public sealed class BatesStampService
             default: y = Math.Max(margin, pageH - margin - boxH); break;
         }
 
-        var rect = new XRect(x, y, boxW, boxH);
-
-        if (drawPill)
-            gfx.DrawRoundedRectangle(pillBorder, pillBrush, rect, new XSize(3, 3));
-
-        gfx.DrawString(text, font, textBrush, rect, XStringFormats.Center);
+        return new XPoint(x, y);
     }
 }

@@ -59,21 +59,7 @@ public sealed class PdfRedactionService
         using var importDoc = PdfReader.Open(inputPdfPath, PdfDocumentOpenMode.Import);
         using var outputDoc = new PdfDocument();
 
-        if (!settings.ScrubMetadata)
-        {
-            outputDoc.Info.Title = importDoc.Info.Title;
-            outputDoc.Info.Author = importDoc.Info.Author;
-            outputDoc.Info.Subject = importDoc.Info.Subject;
-            outputDoc.Info.Keywords = importDoc.Info.Keywords;
-        }
-        else
-        {
-            outputDoc.Info.Title = string.Empty;
-            outputDoc.Info.Author = string.Empty;
-            outputDoc.Info.Subject = string.Empty;
-            outputDoc.Info.Keywords = string.Empty;
-            outputDoc.Info.Creator = "VaultPDF Offline Redactor";
-        }
+        CopyOrScrubDocumentInfo(outputDoc, settings.ScrubMetadata ? null : importDoc, "VaultPDF Offline Redactor");
 
         // WinRT PdfDocument (one open for the whole run, not re-opened per page).
         Windows.Data.Pdf.PdfDocument? winRtDoc = null;
@@ -246,6 +232,29 @@ public sealed class PdfRedactionService
         using var output = new MemoryStream();
         encoder.Save(output);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Copies Title, Author, Subject and Keywords from <paramref name="keepFrom"/>; when it is
+    /// null they are blanked and Creator is set to <paramref name="scrubCreator"/>.
+    /// </summary>
+    internal static void CopyOrScrubDocumentInfo(PdfDocument target, PdfDocument? keepFrom, string scrubCreator)
+    {
+        if (keepFrom is not null)
+        {
+            target.Info.Title = keepFrom.Info.Title;
+            target.Info.Author = keepFrom.Info.Author;
+            target.Info.Subject = keepFrom.Info.Subject;
+            target.Info.Keywords = keepFrom.Info.Keywords;
+        }
+        else
+        {
+            target.Info.Title = string.Empty;
+            target.Info.Author = string.Empty;
+            target.Info.Subject = string.Empty;
+            target.Info.Keywords = string.Empty;
+            target.Info.Creator = scrubCreator;
+        }
     }
 
     internal static void DrawInvisibleOcrTextLayer(XGraphics gfx, OcrPageResult ocrResult, double pageWidthPt, double pageHeightPt)
