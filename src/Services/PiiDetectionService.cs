@@ -27,7 +27,7 @@ public sealed class PiiDetectionService
     private static readonly Regex CreditCardRegex = new(@"(?<!\d)(?:\d[ -]?){13,19}(?!\d)", RegexOptions.Compiled);
 
     // Bank account: account/acct/checking/savings/escrow context prefix + 4-17 digit token.
-    private static readonly Regex BankAccountContextRegex = new(@"(?:Account\s*(?:Number|No\.?|#)?|Acct\.?\s*(?:Number|No\.?|#)?|Checking\s*(?:Account|No\.?|#)?|Savings\s*(?:Account|No\.?|#)?|Escrow\s*(?:Account|No\.?|#)?|Loan\s*(?:Number|No\.?|#)|Wire\s*Acct\.?)\s*[:#-]?\s*(?<val>[A-Z0-9*X]{0,4}\d[\d\-\s]{5,18}\d)(?!\d)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex BankAccountContextRegex = new(@"(?:Account\s*(?:Number|No\.?|#)?|Acct\.?\s*(?:Number|No\.?|#)?|Checking\s*(?:Account|No\.?|#)?|Savings\s*(?:Account|No\.?|#)?|Escrow\s*(?:Account|No\.?|#)?|Loan\s*(?:Number|No\.?|#)|Wire\s*Acct\.?)\s*[:#-]?\s*(?<val>[A-Z0-9*X]{0,4}\d[\d\- ]{5,18}\d)(?!\d)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // IBAN: 2-letter country + 2 check digits + 11–30 alnum chars.
     private static readonly Regex IbanRegex = new(@"\b[A-Z]{2}\d{2}[A-Z0-9]{11,30}\b", RegexOptions.Compiled);
