@@ -53,11 +53,21 @@ namespace VaultPDF
 
         private async void AddPdfs_Click(object sender, RoutedEventArgs e)
         {
+            if (_isBusy) return;
             var dialog = new OpenFileDialog { Title = "Add PDFs to the Batch Queue", Filter = "PDF Documents (*.pdf)|*.pdf", Multiselect = true };
             if (dialog.ShowDialog() == true)
             {
                 await AddPdfFilesAsync(dialog.FileNames);
             }
+        }
+
+        /// <summary>Takes the selected file out of the queue; the file on disk stays.</summary>
+        private void RemovePdf_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isBusy || DocumentListBox.SelectedItem is not BatchDocument doc) return;
+            _documents.Remove(doc);
+            UpdateQueueSummary();
+            UpdateBatesPreviewText();
         }
 
         /// <summary>

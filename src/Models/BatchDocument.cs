@@ -44,7 +44,19 @@ public sealed class BatchDocument : ObservableModel
     }
 
     public bool IsScannedDocument { get; set; }
-    public string? RedactedFilePath { get; set; }
+    private string? _redactedFilePath;
+
+    /// <summary>The redacted copy; assigning a new one means the document was redacted again.</summary>
+    public string? RedactedFilePath
+    {
+        get => _redactedFilePath;
+        set
+        {
+            _redactedFilePath = value;
+            if (!string.IsNullOrEmpty(value)) RedactionOutOfDate = false;
+        }
+    }
+
     public bool RedactionOutOfDate { get; set; }
     /// <summary>The file the user queued, kept when FilePath moves to a working copy.</summary>
     public string? OriginalFilePath { get; set; }

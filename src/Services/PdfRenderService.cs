@@ -2,7 +2,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Media.Imaging;
 using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
-using Windows.Storage;
+using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 using WinRtBitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
 using WinRtBitmapEncoder = Windows.Graphics.Imaging.BitmapEncoder;
@@ -14,10 +14,17 @@ namespace VaultPDF.Services;
 /// </summary>
 public sealed class PdfRenderService
 {
+    /// <summary>
+    /// Loads from the file's bytes, so no handle stays on the file while the document lives and
+    /// callers can overwrite or move the file they have just rendered.
+    /// </summary>
     public async Task<PdfDocument> LoadWinRtDocumentAsync(string path)
     {
-        StorageFile file = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
-        return await PdfDocument.LoadFromFileAsync(file);
+        byte[] bytes = await File.ReadAllBytesAsync(path);
+        var stream = new InMemoryRandomAccessStream();
+        await stream.WriteAsync(bytes.AsBuffer());
+        stream.Seek(0);
+        return await PdfDocument.LoadFromStreamAsync(stream);
     }
 
     /// <summary>
@@ -74,13 +81,24 @@ public sealed class PdfRenderService
         return image;
     }
 
-    /// <summary>Bgra8 premultiplied, a format the Windows OCR engine accepts.</summary>
+    /// <summary>
+    /// Bgra8 premultiplied, a format the Windows OCR engine accepts, scaled down (same aspect)
+    /// when a side exceeds <see cref="OcrEngine.MaxImageDimension"/>, which the engine refuses.
+    /// </summary>
     public static async Task<SoftwareBitmap> DecodePngToSoftwareBitmapAsync(byte[] png)
     {
         using var stream = new InMemoryRandomAccessStream();
         await stream.WriteAsync(png.AsBuffer());
         stream.Seek(0);
         WinRtBitmapDecoder decoder = await WinRtBitmapDecoder.CreateAsync(stream);
-        return await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+        double scale = Math.Min(1.0, (double)OcrEngine.MaxImageDimension / Math.Max(decoder.PixelWidth, decoder.PixelHeight));
+        var transform = new BitmapTransform
+        {
+            ScaledWidth = (uint)Math.Max(1, Math.Floor(decoder.PixelWidth * scale)),
+            ScaledHeight = (uint)Math.Max(1, Math.Floor(decoder.PixelHeight * scale)),
+            InterpolationMode = BitmapInterpolationMode.Fant
+        };
+        return await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied,
+            transform, ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage);
     }
 }

@@ -8,11 +8,11 @@ public class ModelRuleTests
     public void ToolsReadTheRedactedCopyOnceAssignedEvenIfMissing()
     {
         using var dir = new TempDir();
-        var doc = new BatchDocument { FilePath = dir["original.pdf"] };
+        var doc = new BatchDocument { FilePath = dir["original.pdf"], RedactionOutOfDate = true };
         Assert.Equal(dir["original.pdf"], doc.ToolInputPath);
 
         doc.RedactedFilePath = dir["gone_REDACTED.pdf"];
-        Assert.Equal((dir["gone_REDACTED.pdf"], false), (doc.ToolInputPath, doc.HasRedactedCopy));
+        Assert.Equal((dir["gone_REDACTED.pdf"], false, false), (doc.ToolInputPath, doc.HasRedactedCopy, doc.RedactionOutOfDate));
 
         File.WriteAllText(doc.RedactedFilePath, "%PDF");
         Assert.True(doc.HasRedactedCopy);
