@@ -10,6 +10,7 @@ public sealed class BatchDocument : ObservableModel
     private DocumentStatus _status = DocumentStatus.Queued;
     private string _statusMessage = "Queued";
     private string _batesRange = string.Empty;
+    private string? _redactedFilePath;
 
     /// <summary>The file the window edits; a working copy once pages were changed.</summary>
     public string FilePath
@@ -44,7 +45,6 @@ public sealed class BatchDocument : ObservableModel
     }
 
     public bool IsScannedDocument { get; set; }
-    private string? _redactedFilePath;
 
     /// <summary>The redacted copy; assigning a new one means the document was redacted again.</summary>
     public string? RedactedFilePath
