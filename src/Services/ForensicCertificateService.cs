@@ -37,9 +37,11 @@ public sealed class ForensicCertificateService
         using (var doc = UglyToad.PdfPig.PdfDocument.Open(redactedPdfPath))
         {
             pageCount = doc.NumberOfPages;
-            // Pages are joined with newlines, so a token split across a page break will not be
-            // found.
-            var fullText = string.Join("\n", doc.GetPages().Select(p => p.Text ?? string.Empty));
+            // Whitespace is ignored on both sides, so a value is found however the text layer spaces
+            // its words. Pages are searched one by one, so a token split across a page break will
+            // not be found.
+            static string NoSpaces(string s) => string.Concat(s.Where(c => !char.IsWhiteSpace(c)));
+            var pageTexts = doc.GetPages().Select(p => NoSpaces(p.Text ?? string.Empty)).ToList();
 
             // Disabled items and manual drawings are not searched. Each remaining item counts at
             // most once, however often its text still appears, but duplicate items with the same
@@ -50,15 +52,16 @@ public sealed class ForensicCertificateService
                 // Tokens shorter than four characters after trimming are skipped, so they are
                 // never flagged.
                 if (token.Length < 4) continue;
+                token = NoSpaces(token);
 
                 if (keepLast4Mode && r.SupportsKeepLast4)
                 {
-                    if (fullText.Contains(token, StringComparison.OrdinalIgnoreCase))
+                    if (pageTexts.Any(p => p.Contains(token, StringComparison.OrdinalIgnoreCase)))
                         leakedCount++;
                 }
                 else
                 {
-                    if (fullText.Contains(token, StringComparison.OrdinalIgnoreCase))
+                    if (pageTexts.Any(p => p.Contains(token, StringComparison.OrdinalIgnoreCase)))
                         leakedCount++;
                 }
             }

@@ -118,6 +118,9 @@ public sealed class PiiDetectionService
                 continue;
 
             var rect = word.BoundingBox;
+            // The word box stops at the baseline, so its bottom is taken down to the lowest glyph
+            // edge: descenders such as ( ) g p j @ _ then lie inside the box.
+            var bottom = Math.Min(rect.Bottom, word.Letters.Min(l => l.GlyphRectangle.Bottom));
             var nx = Math.Clamp(rect.Left / width, 0.0, 1.0);
             // PDF page space has its origin at the bottom left, so the top edge is flipped into a
             // top-left origin. For example, a top of 700 on a 792-high page gives Y ≈ 0.116.
@@ -125,7 +128,7 @@ public sealed class PiiDetectionService
             // The width is clamped so that X + width never passes 1, with a floor of 0.001 so
             // every box keeps some area. Height is handled the same way.
             var nw = Math.Clamp(rect.Width / width, 0.001, 1.0 - nx);
-            var nh = Math.Clamp(rect.Height / height, 0.001, 1.0 - ny);
+            var nh = Math.Clamp((rect.Top - bottom) / height, 0.001, 1.0 - ny);
             raw.Add((word.Text, new NormalizedRect(nx, ny, nw, nh)));
         }
 
@@ -371,11 +374,12 @@ public sealed class PiiDetectionService
                 var ex = Math.Min(existing.Bounds.Right, item.Bounds.Right);
                 var ey = Math.Min(existing.Bounds.Bottom, item.Bounds.Bottom);
                 var iArea = Math.Max(0, ex - ix) * Math.Max(0, ey - iy);
-                var minArea = Math.Min(existing.Bounds.Width * existing.Bounds.Height, item.Bounds.Width * item.Bounds.Height);
-                // Overlap is measured against the smaller box. For example, an intersection of
-                // 0.006 against a smaller area of 0.01 is 60%, above 55%, so the later candidate
-                // is dropped. The minArea check guards the division.
-                return minArea > 0 && (iArea / minArea) > 0.55;
+                var itemArea = item.Bounds.Width * item.Bounds.Height;
+                // Overlap is measured against the later candidate's own box, so a larger value that
+                // merely holds an accepted term keeps its box. For example, an intersection of
+                // 0.006 against a candidate area of 0.01 is 60%, above 55%, so the candidate is
+                // dropped. The itemArea check guards the division.
+                return itemArea > 0 && (iArea / itemArea) > 0.55;
             });
 
             if (!overlaps)

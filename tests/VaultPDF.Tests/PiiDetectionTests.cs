@@ -52,10 +52,23 @@ public class PiiDetectionTests
     public async Task OverlappingHitsKeepOnlyTheHighestPriority()
     {
         using var dir = new TempDir();
-        var found = await Scan(dir, new RedactionSettings(),
-            ["SSN: 123-45-6789", "Account Number: 234-56-7890"]);
+        var found = await Scan(dir, new RedactionSettings { CustomTermsRaw = "Okafor" },
+            ["SSN: 123-45-6789", "Account Number: 234-56-7890", "Email: m.okafor@harbor-law.example.org"]);
 
-        Assert.Equal(["SSN 123-45-6789", "SSN 234-56-7890"], found.Select(d => $"{d.Category} {d.MatchedText}"));
+        Assert.Equal(["SSN 123-45-6789", "SSN 234-56-7890", "Email m.okafor@harbor-law.example.org", "Custom okafor"],
+            found.Select(d => $"{d.Category} {d.MatchedText}"));
+    }
+
+    [Fact]
+    public async Task TextLayerBoxHoldsItsLettersDescenders()
+    {
+        using var dir = new TempDir();
+        var found = await Scan(dir, new RedactionSettings(), ["Email: j_vance+closing@title.example.com"]);
+
+        using var doc = UglyToad.PdfPig.PdfDocument.Open(dir["scan.pdf"]);
+        var page = doc.GetPage(1);
+        var lowestGlyph = page.GetWords().Single(w => w.Text.Contains('@')).Letters.Min(l => l.GlyphRectangle.Bottom);
+        Assert.True(found.Single().Bounds.Bottom >= 1 - lowestGlyph / page.Height);
     }
 
     [Fact]

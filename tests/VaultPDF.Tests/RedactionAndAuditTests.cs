@@ -58,6 +58,33 @@ public class RedactionAndAuditTests
     }
 
     [Fact]
+    public void AuditFindsASpacedValueInAWordByWordLayer()
+    {
+        using var dir = new TempDir();
+        var original = TestPdf.Make(dir["orig.pdf"], ["Client: Miriam Okafor"]);
+        var redacted = dir["red.pdf"];
+        using (var doc = new PdfSharp.Pdf.PdfDocument())
+        {
+            // Each word at its own position, as the re-OCR layer writes it: PdfPig reads no spaces.
+            using var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(doc.AddPage());
+            var font = new PdfSharp.Drawing.XFont("Arial", 12);
+            double x = 72;
+            foreach (var word in new[] { "Client:", "Miriam", "Okafor" })
+            {
+                gfx.DrawString(word, font, PdfSharp.Drawing.XBrushes.Black, x, 100);
+                x += gfx.MeasureString(word, font).Width + 4;
+            }
+            doc.Save(redacted);
+        }
+
+        var record = new ForensicCertificateService().AuditRedactedFile(original, redacted,
+            [new RedactionItem { Category = PiiCategory.Custom, MatchedText = "Miriam Okafor", PageNumber = 1 }],
+            keepLast4Mode: false, "DISC-1");
+
+        Assert.Equal(1, record.LeakedTokensDetected);
+    }
+
+    [Fact]
     public void CertificateTotalsItsRecords()
     {
         using var dir = new TempDir();
