@@ -38,6 +38,7 @@ namespace VaultPDF
             if (BlockIfRedactionOutOfDate()) return;
 
             SetBusy(true, "Encrypting PDFs locally..." + RedactedCopyNote());
+            BatchDocument? current = null;
             try
             {
                 // Every queued document is encrypted, whatever is selected. The first exception
@@ -47,6 +48,7 @@ namespace VaultPDF
                     for (int i = 0; i < _documents.Count; i++)
                     {
                         BatchDocument doc = _documents[i];
+                        current = doc;
                         // Invoke is synchronous, so the captured i and doc are read before the
                         // loop moves on. The work itself runs on a thread-pool thread.
                         Dispatcher.Invoke(() =>
@@ -73,6 +75,12 @@ namespace VaultPDF
             }
             catch (Exception ex)
             {
+                // The file that stopped the batch is marked failed, as the pipeline marks its own.
+                if (current?.Status == DocumentStatus.Processing)
+                {
+                    current.Status = DocumentStatus.Error;
+                    current.StatusMessage = "Encryption failed: " + ex.Message;
+                }
                 MessageBox.Show("Encryption failed: " + ex.Message, "VaultPDF", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

@@ -135,6 +135,9 @@ public sealed class HotFolderWatcherService : IDisposable
 
             var scanResult = await _piiService.ScanDocumentAsync(pdfPath, settings);
             var finalOut = Path.Combine(processedDir, baseName + "_PROCESSED.pdf");
+            // A later file with the same name gets the time appended, so the earlier output stays.
+            if (File.Exists(finalOut))
+                finalOut = Path.Combine(processedDir, $"{baseName}_PROCESSED_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
             // A unique temp name inside Processed. That folder is not watched, because
             // subdirectories are excluded.
             var tempOut = Path.Combine(processedDir, $"_tmp_{baseName}_{Guid.NewGuid():N}.pdf");
@@ -144,12 +147,23 @@ public sealed class HotFolderWatcherService : IDisposable
 
             if (batesSettings != null)
             {
-                var batesResult = _batesService.StampDocument(redactTarget, finalOut, batesSettings, _batesCounter);
-                // The counter advances only after a successful stamp. The callback lets the caller
-                // persist the next number.
-                _batesCounter = batesResult.NextCounterNumber;
-                _batesCounterCallback?.Invoke(_batesCounter);
-                try { File.Delete(redactTarget); } catch { }
+                try
+                {
+                    var counterUsed = _batesCounter;
+                    var batesResult = _batesService.StampDocument(redactTarget, finalOut, batesSettings, counterUsed);
+                    // The counter advances only after a successful stamp, and only when Start has
+                    // not reset it meanwhile. The callback lets the caller persist the next number.
+                    if (_batesCounter == counterUsed)
+                    {
+                        _batesCounter = batesResult.NextCounterNumber;
+                        _batesCounterCallback?.Invoke(_batesCounter);
+                    }
+                }
+                finally
+                {
+                    // Deleted when the stamp fails too, so temp files do not pile up in Processed.
+                    try { File.Delete(redactTarget); } catch { }
+                }
             }
 
             var archivePath = Path.Combine(archiveDir, $"{baseName}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");

@@ -121,10 +121,12 @@ public sealed class PiiDetectionService
             // The word box stops at the baseline, so its bottom is taken down to the lowest glyph
             // edge: descenders such as ( ) g p j @ _ then lie inside the box.
             var bottom = Math.Min(rect.Bottom, word.Letters.Min(l => l.GlyphRectangle.Bottom));
-            var nx = Math.Clamp(rect.Left / width, 0.0, 1.0);
+            // X and Y stop at 0.999, so a word at or past the right or bottom page edge still
+            // leaves room for the 0.001 floor below.
+            var nx = Math.Clamp(rect.Left / width, 0.0, 0.999);
             // PDF page space has its origin at the bottom left, so the top edge is flipped into a
             // top-left origin. For example, a top of 700 on a 792-high page gives Y ≈ 0.116.
-            var ny = Math.Clamp(1.0 - (rect.Top / height), 0.0, 1.0);
+            var ny = Math.Clamp(1.0 - (rect.Top / height), 0.0, 0.999);
             // The width is clamped so that X + width never passes 1, with a floor of 0.001 so
             // every box keeps some area. Height is handled the same way.
             var nw = Math.Clamp(rect.Width / width, 0.001, 1.0 - nx);

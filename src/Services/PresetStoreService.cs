@@ -34,10 +34,11 @@ public sealed class PresetStoreService
 
     /// <summary>
     /// Never returns an empty list. A missing file, unreadable JSON, a literal null or an empty
-    /// array all reinstate the built-ins.
+    /// array all reinstate the built-ins; a file that fails to read or parse is left as it is.
     /// </summary>
     public List<FirmPreset> LoadPresets()
     {
+        bool readFailed = false;
         try
         {
             if (File.Exists(_storePath))
@@ -49,12 +50,12 @@ public sealed class PresetStoreService
                 if (loaded is { Count: > 0 }) return loaded;
             }
         }
-        catch { /* fall back to built-ins */ }
+        catch { readFailed = true; /* fall back to built-ins */ }
 
-        // Reached after any read or parse failure too, so the existing file is overwritten with
-        // the built-ins and any custom presets in it are replaced.
+        // After a read or parse failure the file is not rewritten, so the custom presets and
+        // counters in it are not replaced by the built-ins.
         List<FirmPreset> builtIn = CreateBuiltInPresets();
-        SavePresets(builtIn);
+        if (!readFailed) SavePresets(builtIn);
         return builtIn;
     }
 

@@ -72,6 +72,15 @@ public class PiiDetectionTests
     }
 
     [Fact]
+    public async Task WordsPastThePageEdgeDoNotStopTheScan()
+    {
+        using var dir = new TempDir();
+        var found = await Scan(dir, new RedactionSettings(), ["SSN: 123-45-6789 " + string.Join(' ', Enumerable.Repeat("filler", 20))]);
+
+        Assert.Equal(["SSN 123-45-6789"], found.Select(d => $"{d.Category} {d.MatchedText}"));
+    }
+
+    [Fact]
     public async Task AccountNumberStopsAtItsLineEnd()
     {
         using var dir = new TempDir();

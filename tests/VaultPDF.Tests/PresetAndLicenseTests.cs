@@ -44,6 +44,7 @@ public class PresetAndLicenseTests
 
         Assert.Equal(3, presets.Count(p => p.IsBuiltIn));
         Assert.Equal(3, new PresetStoreService(dir["presets.json"]).LoadPresets().Count);
+        Assert.Equal("[{\"Id\": \"half", File.ReadAllText(dir["presets.json"]));
     }
 
     private static readonly (string Public, string Private) Keys = OfflineLicenseService.GenerateKeyPair();
