@@ -120,7 +120,7 @@ public sealed class PiiDetectionService
             var rect = word.BoundingBox;
             // The word box stops at the baseline, so its bottom is taken down to the lowest glyph
             // edge: descenders such as ( ) g p j @ _ then lie inside the box.
-            var bottom = Math.Min(rect.Bottom, word.Letters.Min(l => l.GlyphRectangle.Bottom));
+            var bottom = Math.Min(rect.Bottom, word.Letters.Min(l => l.BoundingBox.Bottom));
             // X and Y stop at 0.999, so a word at or past the right or bottom page edge still
             // leaves room for the 0.001 floor below.
             var nx = Math.Clamp(rect.Left / width, 0.0, 0.999);

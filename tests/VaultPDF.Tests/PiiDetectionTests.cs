@@ -67,7 +67,7 @@ public class PiiDetectionTests
 
         using var doc = UglyToad.PdfPig.PdfDocument.Open(dir["scan.pdf"]);
         var page = doc.GetPage(1);
-        var lowestGlyph = page.GetWords().Single(w => w.Text.Contains('@')).Letters.Min(l => l.GlyphRectangle.Bottom);
+        var lowestGlyph = page.GetWords().Single(w => w.Text.Contains('@')).Letters.Min(l => l.BoundingBox.Bottom);
         Assert.True(found.Single().Bounds.Bottom >= 1 - lowestGlyph / page.Height);
     }
 
