@@ -87,8 +87,8 @@ public partial class MainWindow : Window
         }
 
         string logDir = Path.Combine(_outputFolder, "Privilege_Logs");
-        string presetName = _activePreset is not null ? $"Privilege & Redaction Log — {_activePreset.Name}" : "Privilege & Redaction Log";
-        var (csvPath, htmlPath) = _auditService.ExportPrivilegeLog(entries, logDir, presetName);
+        string logTitle = _activePreset is not null ? $"Privilege & Redaction Log — {_activePreset.Name}" : "Privilege & Redaction Log";
+        var (csvPath, htmlPath) = _auditService.ExportPrivilegeLog(entries, logDir, logTitle);
 
         SetStatus($"Exported Privilege & Redaction Log ({entries.Count} entries).");
         MessageBox.Show(
@@ -197,11 +197,10 @@ public partial class MainWindow : Window
                 }
             }
 
-            string logDir = outDir;
             string presetName = _activePreset?.Name ?? "Offline Batch Redaction";
             // This log goes into the Redacted folder, not Privilege_Logs. It is written even when
             // every file failed, and then it has no entries.
-            var (csvPath, htmlPath) = _auditService.ExportPrivilegeLog(auditEntries, logDir, "Privilege Log — " + presetName);
+            var (csvPath, htmlPath) = _auditService.ExportPrivilegeLog(auditEntries, outDir, "Privilege Log — " + presetName);
 
             // The certificate is built only if at least one forensic audit ran. Otherwise
             // certResult stays null and the messages below skip those lines.

@@ -196,14 +196,13 @@ namespace VaultPDF
                     UpdateProgress((double)i / _documents.Count * 100);
 
                     List<string> tempFiles = new();
-                    // Snapshot of the counter before this file, restored by the catch block at
-                    // 300.
+                    // Snapshot of the counter before this file, restored by the catch block below.
                     int counterBeforeDoc = batesCounter;
                     try
                     {
                         // With redaction on, the pipeline reads doc.FilePath. That is also why the
-                        // out-of-date check at 148 and the note at 150 apply only when redaction
-                        // is off.
+                        // out-of-date check and the redacted-copy note above apply only when
+                        // redaction is off.
                         string workingPdf = doRedact ? doc.FilePath : doc.ToolInputPath;
                         string baseName = Path.GetFileNameWithoutExtension(doc.FileName);
                         string finalPath = Path.Combine(runFolder, baseName + "_PROCESSED.pdf");
@@ -271,12 +270,12 @@ namespace VaultPDF
                             // Without ContinuousAcrossBatch every file restarts at StartNumber,
                             // but batesCounter still takes each file's NextCounterNumber. The
                             // persisted value therefore comes from the last stamped file.
-                            int startC = batesSettings.ContinuousAcrossBatch ? batesCounter : batesSettings.StartNumber;
+                            int docStartNumber = batesSettings.ContinuousAcrossBatch ? batesCounter : batesSettings.StartNumber;
                             // When no compress step follows, the stamp is written straight to
                             // finalPath and no temp file is made.
                             string batesOut = doCompress ? Path.Combine(runFolder, "_tmp3_" + baseName + ".pdf") : finalPath;
 
-                            BatesStampResult stampRes = _batesService.StampDocument(workingPdf, batesOut, batesSettings, startC);
+                            BatesStampResult stampRes = _batesService.StampDocument(workingPdf, batesOut, batesSettings, docStartNumber);
                             batesCounter = stampRes.NextCounterNumber;
                             batesRange = string.IsNullOrEmpty(stampRes.FirstStamp) ? "—" : stampRes.FirstStamp + " – " + stampRes.LastStamp;
                             doc.BatesRange = batesRange;

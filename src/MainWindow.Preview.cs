@@ -100,13 +100,13 @@ namespace VaultPDF
             var keepLast4 = ChkKeepLast4.IsChecked == true;
             var stampOnBar = ChkStampReasonOnBar.IsChecked == true;
 
-            var redactionColorLabel = GetSelectedRedactionColorHex();
-            var (r, g, b) = PdfRedactionService.ParseHexRgb(redactionColorLabel);
+            var redactionColorHex = GetSelectedRedactionColorHex();
+            var (r, g, b) = PdfRedactionService.ParseHexRgb(redactionColorHex);
             var solidBrush = new SolidColorBrush(Color.FromRgb(r, g, b));
 
-            var pageRects = _selectedDocument.Redactions.Where(red => red.PageNumber == _currentPage);
+            var pageRedactions = _selectedDocument.Redactions.Where(red => red.PageNumber == _currentPage);
 
-            foreach (var item in pageRects)
+            foreach (var item in pageRedactions)
             {
                 // Bounds are fractions of the page. For example, X 0.1 on a 704-wide canvas places
                 // the box at 70.4.
@@ -121,7 +121,7 @@ namespace VaultPDF
                 // throws and the redraw stops.
                 var catColor = (Color)ColorConverter.ConvertFromString(item.CategoryColorHex);
 
-                var masked = (keepLast4 && item.SupportsKeepLast4) ? " · Last 4 Visible" : "";
+                var last4Note = (keepLast4 && item.SupportsKeepLast4) ? " · Last 4 Visible" : "";
 
                 var box = new Border
                 {
@@ -130,7 +130,7 @@ namespace VaultPDF
                     CornerRadius = new CornerRadius(2),
                     Cursor = Cursors.Hand,
                     Tag = item,
-                    ToolTip = $"{item.CategoryDisplay} ({item.SourceBadge}{masked})\nBasis: {item.ReasonCode}\nPreview: {item.MaskedPreview}\nClick to {(item.IsEnabled ? "disable" : "enable")}"
+                    ToolTip = $"{item.CategoryDisplay} ({item.SourceBadge}{last4Note})\nBasis: {item.ReasonCode}\nPreview: {item.MaskedPreview}\nClick to {(item.IsEnabled ? "disable" : "enable")}"
                 };
 
                 if (item.IsEnabled)
@@ -220,9 +220,9 @@ namespace VaultPDF
             var offset = CalculatePageOffsetForCurrentPreview();
             // Example: start 1000 on page 3 without continuous numbering gives offset 2, so the
             // stamp shows 1002.
-            var num = settings.FormatNumber(settings.StartNumber + offset);
+            var stampText = settings.FormatNumber(settings.StartNumber + offset);
 
-            AddPreviewStampBadge(num, settings.Position, settings.MarginPoints, canvasW, canvasH, "#0F172A", true);
+            AddPreviewStampBadge(stampText, settings.Position, settings.MarginPoints, canvasW, canvasH, "#0F172A", true);
 
             if (settings.IncludeConfidentialityLabel && !string.IsNullOrWhiteSpace(settings.ConfidentialityLabel))
             {

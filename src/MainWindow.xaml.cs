@@ -459,11 +459,11 @@ namespace VaultPDF
                 {
                     // Only the enabled redactions on the current page are burned in, because only
                     // that page is rendered back.
-                    var allRedactions = _selectedDocument.Redactions.Where(r => r.PageNumber == _currentPage && r.IsEnabled).ToList();
-                    await _redactionService.ApplyRedactionsAsync(_selectedDocument.FilePath, tmpPreviewPdf, allRedactions, settings);
+                    var pageRedactions = _selectedDocument.Redactions.Where(r => r.PageNumber == _currentPage && r.IsEnabled).ToList();
+                    await _redactionService.ApplyRedactionsAsync(_selectedDocument.FilePath, tmpPreviewPdf, pageRedactions, settings);
 
-                    var bmpStream = await _renderService.RenderPageAsync(tmpPreviewPdf, _currentPage, 144);
-                    AfterPdfPageImage.Source = PdfRenderService.BytesToBitmapImage(bmpStream.PngBytes);
+                    var rendered = await _renderService.RenderPageAsync(tmpPreviewPdf, _currentPage, 144);
+                    AfterPdfPageImage.Source = PdfRenderService.BytesToBitmapImage(rendered.PngBytes);
                     // Sizing the image to the page surface lines the after view up with the before
                     // view and its overlays.
                     AfterPdfPageImage.Width = PageSurfaceGrid.Width;
