@@ -99,8 +99,8 @@ public sealed class ExhibitIndexService
 
                 if (first != null)
                 {
-                    string range = entry.BatesRange == "—" ? $"{entry.ExhibitLabel} — {entry.FileName}" : $"{entry.ExhibitLabel} — {entry.FileName} ({entry.BatesRange})";
-                    packetDoc.Outlines.Add(range, first, true);
+                    string bookmarkTitle = entry.BatesRange == "—" ? $"{entry.ExhibitLabel} — {entry.FileName}" : $"{entry.ExhibitLabel} — {entry.FileName} ({entry.BatesRange})";
+                    packetDoc.Outlines.Add(bookmarkTitle, first, true);
                 }
             }
         }

@@ -184,7 +184,6 @@ public sealed class HotFolderWatcherService : IDisposable
             if (gateTaken)
                 _processGate.Release();
 
-            byte _;
             // Removed even on failure, so a file with the same name can be dropped again later.
             _inFlight.TryRemove(pdfPath, out _);
         }

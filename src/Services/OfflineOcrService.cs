@@ -28,12 +28,12 @@ public sealed class OfflineOcrService
     {
         // The fallback entry keeps the list non-empty even with no recognizers installed. Choosing
         // it can still yield a "none" result.
-        var list = new List<(string Tag, string Display)>();
+        var languages = new List<(string Tag, string Display)>();
         foreach (var lang in OcrEngine.AvailableRecognizerLanguages)
-            list.Add((lang.LanguageTag, $"{lang.DisplayName} ({lang.LanguageTag})"));
-        if (list.Count == 0)
-            list.Add(("en-US", "English (en-US)"));
-        return list;
+            languages.Add((lang.LanguageTag, $"{lang.DisplayName} ({lang.LanguageTag})"));
+        if (languages.Count == 0)
+            languages.Add(("en-US", "English (en-US)"));
+        return languages;
     }
 
     /// <summary>Recognise text from PNG bytes (same rasters <see cref="PdfRenderService"/> produces).</summary>
@@ -97,12 +97,12 @@ public sealed class OfflineOcrService
                 var r = word.BoundingRect; // Windows.Foundation.Rect — pixel space, top-left origin
                 // Sizes are floored at 0.001 so every box keeps a non-zero area. For example, a
                 // 2-pixel-high word on a 3000-pixel page gives 0.00067, which is raised to 0.001.
-                var nr = new NormalizedRect(
+                var bounds = new NormalizedRect(
                     Math.Clamp(r.X / width, 0, 1),
                     Math.Clamp(r.Y / height, 0, 1),
                     Math.Clamp(r.Width / width, 0.001, 1),
                     Math.Clamp(r.Height / height, 0.001, 1));
-                tokens.Add(new OcrWordToken(word.Text, nr, lineIndex));
+                tokens.Add(new OcrWordToken(word.Text, bounds, lineIndex));
             }
 
             // This advances even for lines with no words, so LineIndex always indexes the line

@@ -19,7 +19,7 @@ public sealed class PageOrganizerService
         int maxPages = 60,
         System.Threading.CancellationToken cancellationToken = default)
     {
-        var list = new System.Collections.Generic.List<PageThumbnailInfo>();
+        var thumbnails = new System.Collections.Generic.List<PageThumbnailInfo>();
         var doc = await renderService.LoadWinRtDocumentAsync(pdfPath);
         // The WinRT page count is unsigned and must be cast before capping it with maxPages.
         int count = System.Math.Min((int)doc.PageCount, maxPages);
@@ -28,9 +28,9 @@ public sealed class PageOrganizerService
             cancellationToken.ThrowIfCancellationRequested();
             var rendered = await renderService.RenderPageFromDocumentAsync(doc, p, 36);
             var img = PdfRenderService.BytesToBitmapImage(rendered.PngBytes);
-            list.Add(new PageThumbnailInfo(p, img, $"Page {p}"));
+            thumbnails.Add(new PageThumbnailInfo(p, img, $"Page {p}"));
         }
-        return list;
+        return thumbnails;
     }
 
     /// <summary>Add <paramref name="deltaDegrees"/> to the page's Rotate value, normalized.</summary>
@@ -226,9 +226,8 @@ public sealed class PageOrganizerService
         encoder.Save(outMs);
         byte[] rotatedPng = outMs.ToArray();
 
-        string src = pdfPath;
-        string tempPath = src + ".tmp_deskew.pdf";
-        using (var source = PdfReader.Open(src, PdfDocumentOpenMode.Import))
+        string tempPath = pdfPath + ".tmp_deskew.pdf";
+        using (var source = PdfReader.Open(pdfPath, PdfDocumentOpenMode.Import))
         using (var target = new PdfDocument())
         {
             for (int i = 0; i < source.PageCount; i++)

@@ -67,10 +67,10 @@ public sealed class PdfRedactionService
         int pagesFlattened = 0;
         int redactionsApplied = 0;
 
-        for (int idx0 = 0; idx0 < importDoc.PageCount; idx0++)
+        for (int pageIndex = 0; pageIndex < importDoc.PageCount; pageIndex++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            int pageNum = idx0 + 1;
+            int pageNum = pageIndex + 1;
 
             bool hasRedactions = activeByPage.TryGetValue(pageNum, out var pageRedactions) && pageRedactions.Count > 0;
 
@@ -78,7 +78,7 @@ public sealed class PdfRedactionService
             // objects, unless FlattenAllPages is on.
             if (!hasRedactions && !settings.FlattenAllPages)
             {
-                outputDoc.AddPage(importDoc.Pages[idx0]);
+                outputDoc.AddPage(importDoc.Pages[pageIndex]);
                 continue;
             }
 

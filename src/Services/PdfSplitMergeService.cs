@@ -315,14 +315,12 @@ public sealed class PdfSplitMergeService
         using var stream = new MemoryStream(pngBytes);
         // OnLoad caches the pixels, so the stream can be disposed when the method returns.
         var decoder = new PngBitmapDecoder(stream, WindowsMedia.Imaging.BitmapCreateOptions.PreservePixelFormat, WindowsMedia.Imaging.BitmapCacheOption.OnLoad);
-        var frame = decoder.Frames[0];
-
-        BitmapSource source = frame;
+        BitmapSource source = decoder.Frames[0];
         // Converting to Bgra32 guarantees 4 bytes per pixel in B, G, R, A order, which the
         // indexing below relies on.
         if (source.Format != System.Windows.Media.PixelFormats.Bgra32)
         {
-            source = new FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            source = new FormatConvertedBitmap(source, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         }
 
         int width = source.PixelWidth;
@@ -350,11 +348,11 @@ public sealed class PdfSplitMergeService
             {
                 int pIdx = rowOffset + (x * 4);
                 byte b = pixels[pIdx];   // Blue
-                byte gr = pixels[pIdx + 1]; // Green
+                byte g = pixels[pIdx + 1]; // Green
                 byte r = pixels[pIdx + 2]; // Red
 
                 // Strict threshold: classify only meaningful markings/ink blocks as non-white
-                if (r < 238 || gr < 238 || b < 238)
+                if (r < 238 || g < 238 || b < 238)
                 {
                     nonWhite++;
                 }

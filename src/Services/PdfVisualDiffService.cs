@@ -113,7 +113,7 @@ public sealed class PdfVisualDiffService
         var pixelsB = ExtractAlignedPixels(bmpB, width, height);
 
         var overlayPixels = new byte[stride * height];
-        long totalDarkPixels = 0;
+        long changedPixels = 0;
         long totalPixels = (long)width * height;
 
         for (int i = 0; i < overlayPixels.Length; i += 4)
@@ -135,7 +135,7 @@ public sealed class PdfVisualDiffService
                 overlayPixels[i + 1] = 68;  // G
                 overlayPixels[i + 2] = 239; // R
                 overlayPixels[i + 3] = 255; // A
-                totalDarkPixels++;
+                changedPixels++;
             }
             else if (!darkA && darkB)
             {
@@ -144,7 +144,7 @@ public sealed class PdfVisualDiffService
                 overlayPixels[i + 1] = 185; // G
                 overlayPixels[i + 2] = 16;  // R
                 overlayPixels[i + 3] = 255; // A
-                totalDarkPixels++;
+                changedPixels++;
             }
             else
             {
@@ -164,7 +164,7 @@ public sealed class PdfVisualDiffService
         using var ms = new MemoryStream();
         encoder.Save(ms);
         // The percentage is taken over every pixel of the larger canvas, including white padding.
-        double changedPct = totalPixels > 0 ? (totalDarkPixels * 100.0 / totalPixels) : 0.0;
+        double changedPct = totalPixels > 0 ? (changedPixels * 100.0 / totalPixels) : 0.0;
 
         return (ms.ToArray(), changedPct);
     }

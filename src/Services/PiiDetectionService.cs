@@ -428,11 +428,11 @@ public sealed class PiiDetectionService
                 // starts at char 4, the box starts 4/15 of the way across.
                 if (clipFrom > 0 || clipTo < tokenCharLen)
                 {
-                    var fraction = (double)clipFrom / tokenCharLen;
-                    var widthFraction = (double)clipTo / tokenCharLen;
-                    var clippedX = tokenBounds.X + (tokenBounds.Width * fraction);
+                    var startFraction = (double)clipFrom / tokenCharLen;
+                    var endFraction = (double)clipTo / tokenCharLen;
+                    var clippedX = tokenBounds.X + (tokenBounds.Width * startFraction);
                     // Clipped boxes keep a minimum width of 0.002.
-                    var clippedW = Math.Max(0.002, tokenBounds.Width * (widthFraction - fraction));
+                    var clippedW = Math.Max(0.002, tokenBounds.Width * (endFraction - startFraction));
                     tokenBounds = new NormalizedRect(clippedX, tokenBounds.Y, clippedW, tokenBounds.Height);
                 }
 
