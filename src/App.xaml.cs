@@ -192,9 +192,9 @@ public partial class App : Application
             // --- 3. Forensic Apply (Full Destroy & Re-OCR Verification) ---
             var redactedFull = Path.Combine(workDir, "01_Full_REDACTED.pdf");
             await redactor.ApplyRedactionsAsync(files[0], redactedFull, scan0.Detections, redactSettings);
-            using (var secDoc = UglyToad.PdfPig.PdfDocument.Open(redactedFull))
+            using (var redactedDoc = UglyToad.PdfPig.PdfDocument.Open(redactedFull))
             {
-                var txt = string.Join("\n", secDoc.GetPages().Select(p => p.Text));
+                var txt = string.Join("\n", redactedDoc.GetPages().Select(p => p.Text));
                 if (txt.Contains("123-45-6789") || txt.Contains("884029104721"))
                     throw new Exception("FORENSIC FAILURE: Full redaction leaked secret!");
                 // After re-OCR the unredacted text, such as the client's name, must still be
@@ -212,9 +212,9 @@ public partial class App : Application
             redactSettings.StampReasonCodeOnBar = true;
             var redactedLast4 = Path.Combine(workDir, "01_FRCP52_Last4.pdf");
             await redactor.ApplyRedactionsAsync(files[0], redactedLast4, scan0.Detections, redactSettings);
-            using (var secDoc = UglyToad.PdfPig.PdfDocument.Open(redactedLast4))
+            using (var redactedDoc = UglyToad.PdfPig.PdfDocument.Open(redactedLast4))
             {
-                var txt = string.Join("\n", secDoc.GetPages().Select(p => p.Text));
+                var txt = string.Join("\n", redactedDoc.GetPages().Select(p => p.Text));
                 // The secret "123-45-6789": the prefix "123-45" is covered by the black box,
                 // so "123-45-6789" (or "123-45") must NOT be found. Only "6789" (last 4) should remain.
                 if (txt.Contains("123-45-6789") || txt.Contains("123-45"))
@@ -326,9 +326,9 @@ public partial class App : Application
                 BatesRange = "DISC-000001 – DISC-000002"
             }).ToList();
 
-            var (csvP, htmlP) = audit.ExportPrivilegeLog(auditEntries, Path.Combine(workDir, "PrivLog"), "Smith v. Jones — Privilege Log");
-            var csvTxt = File.ReadAllText(csvP);
-            var htmlTxt = File.ReadAllText(htmlP);
+            var (csvPath, htmlPath) = audit.ExportPrivilegeLog(auditEntries, Path.Combine(workDir, "PrivLog"), "Smith v. Jones — Privilege Log");
+            var csvTxt = File.ReadAllText(csvPath);
+            var htmlTxt = File.ReadAllText(htmlPath);
             if (!csvTxt.Contains("Attorney-Client Privilege") || !htmlTxt.Contains("DISC-000001"))
                 throw new Exception("Privilege Log export missing expected reason codes or Bates references.");
             Log($"8. Legal Privilege & Redaction Log Export PASSED (CSV + HTML generated with {auditEntries.Count} entries).");
